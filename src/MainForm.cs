@@ -187,18 +187,20 @@ internal class MainForm : Form
         tip.SetToolTip(btnReport, "문제가 있으면 알려 주세요 (파일 첨부 가능)");
 
         menuState = new Label { Text = "우클릭", AutoSize = true, Anchor = AnchorStyles.Right, Margin = new(3, 8, 6, 3) };
-        btnReg = RBtn("등록", 64); btnReg.Click += (_, _) => DoRegister(true);
-        btnUnreg = Ui.Btn("해제", 64, 28); btnUnreg.Click += (_, _) => DoRegister(false);
+        btnReg = RBtn("등록", 64); btnReg.Click += (_, _) => { if (AppInfo.Store) DoStoreMenu(true); else DoRegister(true); };
+        btnUnreg = Ui.Btn("해제", 64, 28); btnUnreg.Click += (_, _) => { if (AppInfo.Store) DoStoreMenu(false); else DoRegister(false); };
         startState = new Label { Text = "시작 메뉴", AutoSize = true, Anchor = AnchorStyles.Right, Margin = new(3, 8, 6, 3) };
         btnStart = RBtn("등록", 64); btnStart.Click += (_, _) => DoStartMenu(true);
         btnStartUn = Ui.Btn("해제", 64, 28); btnStartUn.Click += (_, _) => DoStartMenu(false);
+        btnExplorer = Ui.Btn("탐색기 다시 시작", 134, 28); btnExplorer.Click += RestartExplorerClick;
 
         var rm = new Padding(0, 6, 6, 0);
-        btnStart.Margin = btnStartUn.Margin = rm;
+        btnStart.Margin = btnStartUn.Margin = btnExplorer.Margin = rm;
         selRow.Controls.Add(btnAll, 0, 0); selRow.Controls.Add(btnNone, 1, 0);
         selRow.Controls.Add(btnHelp, 2, 0); selRow.Controls.Add(btnReport, 3, 0);
         selRow.Controls.Add(menuState, 5, 0); selRow.Controls.Add(btnReg, 6, 0); selRow.Controls.Add(btnUnreg, 7, 0);
         selRow.Controls.Add(startState, 5, 1); selRow.Controls.Add(btnStart, 6, 1); selRow.Controls.Add(btnStartUn, 7, 1);
+        selRow.Controls.Add(btnExplorer, 0, 1); selRow.SetColumnSpan(btnExplorer, 2);
 
         // ---- 진행 ----
         progRow = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, AutoSize = true, Visible = false, Margin = new(0, 0, 0, 6) };
@@ -338,7 +340,7 @@ internal class MainForm : Form
         // The old result and list are cleared first, so stale items cannot be deleted during or
         // after a failed scan.
         result = null;
-        Ui.Fill(list, Array.Empty<EmptyItem>(), loading: true);
+        Ui.Fill(list, Array.Empty<EmptyItem>(), created: true);
         cts = new();
         progText.Text = folder + " 폴더 확인 중…";
 
@@ -378,7 +380,7 @@ internal class MainForm : Form
             // Filling the list would otherwise fire CheckChanged for every item.
             loading = true;
             var sw = System.Diagnostics.Stopwatch.StartNew();
-            Ui.Fill(list, res.Items, loading: true);
+            Ui.Fill(list, res.Items, created: true);
             loading = false;
             // When this variable is set, one timing line is appended to that file. Write errors
             // are ignored.
@@ -507,7 +509,7 @@ internal class MainForm : Form
                       + (done.Failed.Count > 0 ? $" · 못 지움 {done.Failed.Count:N0}개" : "")
                       + (done.Canceled ? " · 멈춤" : "");
 
-        Dialogs.Done(this, done, recycle, portable: false, onReport: OpenReport);
+        Dialogs.Done(this, done, recycle, autoClose: false, report: OpenReport);
     }
 
     // ------------------------------------------------------------ 상태

@@ -9,6 +9,33 @@ using System.Windows.Forms.VisualStyles;
 
 namespace EmptyFolder
 {
+    internal static partial class Program
+    {
+        /// <summary>
+        /// --test FOLDER: scans the folder with a new Settings' options and prints what it finds.
+        /// Returns 0, 1 when the folder fails the check, 2 when there is no folder.
+        /// </summary>
+        private static int TestMode(string[] args)
+        {
+            if (args.Length < 1)
+            {
+                Console.WriteLine("사용법: EmptyFolder.exe --test FOLDER");
+                return 2;
+            }
+            string why = Scanner.CheckAsync(args[0], System.Threading.CancellationToken.None, 15000).GetAwaiter().GetResult();
+            if (why != null)
+            {
+                Console.WriteLine(why);
+                return 1;
+            }
+            ScanResult r = Scanner.Scan(Scanner.Clean(args[0]), new Settings().Options, null, System.Threading.CancellationToken.None);
+            foreach (EmptyItem it in r.Items)
+                Console.WriteLine(it.Rel + "\t" + it.Sub);
+            Console.WriteLine("빈 폴더 {0}개 · 폴더 {1}개 살펴봄 · 열 수 없는 폴더 {2}개 · {3:0.0}초", r.Items.Count, r.Folders, r.Errors, r.Time.TotalSeconds);
+            return 0;
+        }
+    }
+
     internal static class AppInfo
     {
         public const string Name = "Iz Empty Folder";
@@ -394,7 +421,7 @@ namespace EmptyFolder
         {
             // Combines monitor DPI with the app's own scale. For example, 144 DPI with Ui.Scale 1
             // gives K = 1.5.
-            get { return (DeviceDpi / 96f) * Ui.Scale; }
+            get { return Ui.K(this); }
         }
 
         private void InvalidateHeader()
