@@ -1,0 +1,55 @@
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Xunit;
+
+namespace EmptyFolder.Tests
+{
+    public class FindDeleteTests
+    {
+        [Fact]
+        public void MainFormFindsAndDeletesTheCheckedFolders()
+        {
+            string root = Temp.Tree("a/b/", "keep/file.txt", "keep/empty/", "c/");
+            var form = UiThread.Run(() =>
+            {
+                var f = new MainForm(Settings.Load(), root);
+                f.Show();
+                return f;
+            });
+            var list = UiThread.Run(() => UiThread.Field<FolderListView>(form, "list"));
+            UiThread.WaitUntil(() => list.Count == 3 && !UiThread.Field<bool>(form, "busy"));
+            Assert.Equal(new[] { "a", "c", Path.Combine("keep", "empty") }, UiThread.Run(() => list.CheckedData().Select(x => x.Rel).OrderBy(x => x).ToArray()));
+            Assert.Equal(4, UiThread.Run(() => list.CheckedTotal));
+
+            UiThread.Post(() => UiThread.Field<RoundButton>(form, "btnGo").PerformClick());
+            UiThread.Answer(DialogResult.OK);
+            UiThread.Answer(DialogResult.OK);
+            UiThread.WaitUntil(() => list.Count == 0);
+            Assert.False(Directory.Exists(Path.Combine(root, "a")));
+            Assert.False(Directory.Exists(Path.Combine(root, "keep", "empty")));
+            Assert.True(File.Exists(Path.Combine(root, "keep", "file.txt")));
+            UiThread.Run(() => form.Close());
+        }
+    
+        [Fact]
+        public void RcFormFindsDeletesAndClosesWhenAllAreGone()
+        {
+            string root = Temp.Tree("x/", "y/z/", "file.txt");
+            var form = UiThread.Run(() =>
+            {
+                var f = new RcForm(Settings.Load(), root + "/");
+                f.Show();
+                return f;
+            });
+            var list = UiThread.Run(() => UiThread.Field<FolderListView>(form, "list"));
+            UiThread.WaitUntil(() => list.Count == 2 && !UiThread.Field<bool>(form, "busy"));
+
+            UiThread.Post(() => UiThread.Field<RoundButton>(form, "btnGo").PerformClick());
+            UiThread.Answer(DialogResult.OK);
+            UiThread.Answer(DialogResult.OK);
+            UiThread.WaitUntil(() => form.IsDisposed);
+            Assert.Equal(new[] { "file.txt" }, Directory.GetFileSystemEntries(root).Select(Path.GetFileName).ToArray());
+        }
+    }
+}
