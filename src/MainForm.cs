@@ -106,7 +106,7 @@ internal class MainForm : Form
             Text = "찾을 폴더", Dock = DockStyle.Fill, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink,
             Padding = new(10, 6, 10, 6), Margin = new(0, 0, 0, 8),
         };
-        var pathGrid = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, RowCount = 2, AutoSize = true };
+        var pathGrid = new TableLayoutPanel { Dock = DockStyle.Top, ColumnCount = 3, RowCount = 2, AutoSize = true };
         pathGrid.ColumnStyles.Add(new(SizeType.Percent, 100));
         pathGrid.ColumnStyles.Add(new(SizeType.AutoSize));
         pathGrid.ColumnStyles.Add(new(SizeType.AutoSize));

@@ -294,6 +294,8 @@ namespace EmptyFolder
             searchPanel.Visible = s == State.Search;
             listPanel.Visible = s == State.List;
             nonePanel.Visible = s == State.None;
+            // Mono's table gives the shared cell to the first of root's controls, shown or not.
+            root.Controls.SetChildIndex(s == State.Search ? searchPanel : s == State.List ? listPanel : nonePanel, 0);
             // The update bar, found by its "update" tag, adds 40 unscaled pixels of height.
             int extra = root.Controls.OfType<Panel>().Any(p => p.Tag as string == "update") ? 40 : 0;
             if (s == State.List)

@@ -77,6 +77,8 @@ namespace EmptyFolder
             btnSend.Click += async delegate { await SendAsync(); };
             Button btnClose = Ui.Btn("닫기", 80, 30);
             btnClose.DialogResult = DialogResult.Cancel;
+            // DialogResult closes only a modal form; --report-ui runs this one with Application.Run.
+            btnClose.Click += delegate { Close(); };
             btnClose.Margin = new Padding(0);
             bottom.Controls.Add(qna, 0, 0);
             bottom.Controls.Add(btnSend, 1, 0);

@@ -117,12 +117,13 @@ namespace EmptyFolder
         /// <summary>A strip about 40 high with the news of a new version and a link to the page.</summary>
         public static Panel UpdateBar(string version)
         {
-            var bar = new Panel { Dock = DockStyle.Fill, Height = 40, BackColor = Color.FromArgb(253, 240, 231), Margin = new Padding(0, 8, 0, 0) };
+            var bar = new Panel { Dock = DockStyle.Fill, Height = 40, BackColor = Color.FromArgb(253, 240, 231), Margin = new Padding(0, 8, 0, 0), Padding = new Padding(12, 12, 12, 0) };
             var link = new LinkLabel
             {
                 Text = string.Format("새 버전 {0}이 나왔습니다 · 받으러 가기", version),
+                // The panel's padding places the text: Mono's LinkLabel draws and hit-tests
+                // correctly only with the default TopLeft alignment.
                 Dock = DockStyle.Fill,
-                TextAlign = ContentAlignment.MiddleCenter,
                 LinkColor = AppInfo.AccentDark,
             };
             link.LinkClicked += delegate { OpenUrl(AppInfo.PageUrl); };

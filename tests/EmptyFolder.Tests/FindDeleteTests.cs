@@ -19,6 +19,8 @@ namespace EmptyFolder.Tests
             });
             var list = UiThread.Run(() => UiThread.Field<FolderListView>(form, "list"));
             UiThread.WaitUntil(() => list.Count == 3 && !UiThread.Field<bool>(form, "busy"));
+            // The list must have room to be seen, not sit under the folder box.
+            Assert.True(UiThread.Run(() => list.Height * 3 > form.ClientSize.Height));
             Assert.Equal(new[] { "a", "c", Path.Combine("keep", "empty") }, UiThread.Run(() => list.CheckedData().Select(x => x.Rel).OrderBy(x => x).ToArray()));
             Assert.Equal(4, UiThread.Run(() => list.CheckedTotal));
 
@@ -44,6 +46,7 @@ namespace EmptyFolder.Tests
             });
             var list = UiThread.Run(() => UiThread.Field<FolderListView>(form, "list"));
             UiThread.WaitUntil(() => list.Count == 2 && !UiThread.Field<bool>(form, "busy"));
+            Assert.True(UiThread.Run(() => list.Height * 3 > form.ClientSize.Height));
 
             UiThread.Post(() => UiThread.Field<RoundButton>(form, "btnGo").PerformClick());
             UiThread.Answer(DialogResult.OK);

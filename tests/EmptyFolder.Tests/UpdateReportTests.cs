@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using Xunit;
 
@@ -91,7 +92,9 @@ namespace EmptyFolder.Tests
             UiThread.Answer(DialogResult.OK);
             Assert.False(UiThread.Run(() => form.IsDisposed));
             Assert.Empty(Directory.GetFileSystemEntries(reports));
-            UiThread.Run(() => form.Close());
+            // 닫기 closes the form also when it is not modal, as --report-ui runs it.
+            UiThread.Run(() => UiThread.All(form).OfType<Button>().Single(b => b.Text == "닫기").PerformClick());
+            Assert.True(UiThread.Run(() => form.IsDisposed));
         }
     }
 }
