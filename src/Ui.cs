@@ -149,7 +149,7 @@ namespace EmptyFolder
         public static void Attach(Form form, Size clientSize)
         {
             if (!On) return;
-            form.ClientSize = clientSize;
+            form.Shown += delegate { form.ClientSize = clientSize; };
             AttachAuto(form);
         }
 

@@ -50,7 +50,10 @@ namespace EmptyFolder.Tests
             }
             string png = Assert.Single(Directory.GetFiles(shots));
             Assert.Equal("01-RcForm.png", Path.GetFileName(png));
-            Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, File.ReadAllBytes(png).Take(4).ToArray());
+            byte[] head = File.ReadAllBytes(png);
+            Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, head.Take(4).ToArray());
+            // The IHDR chunk holds width and height, big-endian, at bytes 16 and 20; the frame adds to the client size.
+            Assert.True(head[18] * 256 + head[19] >= 600 && head[22] * 256 + head[23] >= 440);
         }
     }
 }
