@@ -489,12 +489,15 @@ internal class MainForm : Form
         }
         catch (Exception ex)
         {
+            // The form may have closed during the delete.
+            if (IsDisposed) return;
             SetBusy(false, scanning: false);
             recentFails.Add("지우기: " + ex.Message);
             MessageBox.Show(this, "지우지 못했습니다.\n" + ex.Message, "Nova Empty Folder", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return;
         }
 
+        if (IsDisposed) return;
         SetBusy(false, scanning: false);
         // Failures are kept so the report form can include them.
         foreach (var f in done.Failed) recentFails.Add(f.Item1.Rel + ": " + f.Item2);

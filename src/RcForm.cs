@@ -512,6 +512,10 @@ namespace EmptyFolder
             catch (Exception ex)
             {
                 busy = false;
+                // The form may have closed during the delete, so nothing after this may touch
+                // controls.
+                if (IsDisposed)
+                    return;
                 UseWaitCursor = false;
                 chkJunk.Enabled = chkHidden.Enabled = true;
                 recentFails.Add("지우기: " + ex.Message);
@@ -520,6 +524,8 @@ namespace EmptyFolder
                 return;
             }
             busy = false;
+            if (IsDisposed)
+                return;
             UseWaitCursor = false;
             chkJunk.Enabled = chkHidden.Enabled = true;
             foreach (var (item, error) in done.Failed)
