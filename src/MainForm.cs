@@ -459,8 +459,9 @@ internal class MainForm : Form
         bool has = list.Count > 0;
         btnAll.Enabled = btnNone.Enabled = has && !busy;
         btnGo.Enabled = !busy && list.CheckedCount > 0;
-        // While busy, the find button stays enabled so it can stop the scan.
-        btnFind.Enabled = busy || txtFolder.Text.Trim().Length > 0;
+        // While busy, the find button stays enabled only to stop a scan. A delete, which shows
+        // the wait cursor, leaves it disabled.
+        btnFind.Enabled = busy ? !UseWaitCursor : txtFolder.Text.Trim().Length > 0;
     }
 
     // ------------------------------------------------------------ 지우기
