@@ -31,8 +31,7 @@ namespace EmptyFolder
             }
             if (args.Length >= 2 && args[0] == "--rc")
             {
-                string rcFolder = args[1];
-                Application.Run(new RcForm(settings, rcFolder));
+                Application.Run(new RcForm(settings, args[1]));
                 return 0;
             }
 

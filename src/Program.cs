@@ -527,7 +527,7 @@ namespace EmptyFolder
             if (e.Column != 0 || data.Count == 0) return;
             // A header click unchecks everything only when every row is checked. Any partial or
             // empty state checks all rows.
-            SetAll(!(checkedCount == data.Count));
+            SetAll(checkedCount != data.Count);
         }
 
         public bool LastClickOnBox { get; private set; }

@@ -384,8 +384,7 @@ namespace EmptyFolder
                         return;
                     }
                 }
-                ScanResult scanned = await Task.Run(() => Scanner.Scan(folder, opts, prog, token));
-                result = scanned;
+                result = await Task.Run(() => Scanner.Scan(folder, opts, prog, token));
                 busy = false;
                 ShowResult();
             }
